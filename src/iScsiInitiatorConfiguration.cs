@@ -811,9 +811,8 @@ namespace IxmeZo.Utility.SANConfig.iScsiClientInterface
                     {
                         List<string> deps = new List<string>();
                         deps.AddRange(current_deps);
-                        // List.Remove is case-sensitive and removes only the first match. An entry
-                        // that matched only ignoring case stays in place.
-                        deps.Remove(ISCSI_SERVICE_NAME);
+                        // Removes the first entry that matches ignoring case, the one found above.
+                        deps.RemoveAt(deps.FindIndex(d => 0 == string.Compare(d, ISCSI_SERVICE_NAME, true)));
 
                         current_deps = deps.ToArray();
                         if (null == current_deps || 0 == current_deps.Length)
