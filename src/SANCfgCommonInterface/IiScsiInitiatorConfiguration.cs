@@ -1,5 +1,3 @@
-using System;
-
 namespace IxmeZo.Utility.SANConfig.SANCfgCommonInterface
 {
     /// <summary>

@@ -29,15 +29,12 @@ namespace IxmeZo.Utility.SANConfig.SANCfgCommonInterface
 
         private static string Describe(int code)
         {
-            switch (code)
+            if (ERR_SC_ISCSISERVICENOTFOUND == code)
             {
-                case ERR_SC_ISCSISERVICENOTFOUND:
-                    return "The iSCSI initiator service was not found";
-                case ERR_SC_ISCSITARGETUNREACHABLE:
-                    return "The iSCSI target is unreachable";
-                default:
-                    return "SAN configuration error " + code;
+                return "The iSCSI initiator service was not found";
             }
+
+            return "The iSCSI target is unreachable";
         }
     }
 }
