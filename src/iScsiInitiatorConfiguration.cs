@@ -51,6 +51,9 @@ namespace IxmeZo.Utility.SANConfig.iScsiClientInterface
             try
             {
                 ctrl = new ServiceController(ISCSI_SERVICE_NAME);
+                // The constructor looks nothing up. Reading Status does, and throws
+                // InvalidOperationException for a missing service.
+                ctrl.Status.ToString();
             }
             catch (InvalidOperationException)
             {
@@ -568,13 +571,20 @@ namespace IxmeZo.Utility.SANConfig.iScsiClientInterface
             if (!BringOnline())
                 return false;
 
-            // again, wait for iScsi service to claim to be back online
+            // again, wait for iScsi service to claim to be back online. A service that fails
+            // during its start goes back to Stopped and never gets there.
             do
             {
                 System.Threading.Thread.Sleep(1000);
                 ctrl.Refresh();
             }
-            while (ServiceControllerStatus.Running != ctrl.Status);
+            while (ServiceControllerStatus.StartPending == ctrl.Status);
+
+            if (ServiceControllerStatus.Running != ctrl.Status)
+            {
+                m_log.Write("'" + ctrl.ServiceName + "' failed to start, status is " + ctrl.Status.ToString());
+                return false;
+            }
 
             if (!StartSNFSPM())
                 return false;
@@ -641,6 +651,7 @@ namespace IxmeZo.Utility.SANConfig.iScsiClientInterface
             try
             {
                 ctrl = new ServiceController(FssPortmapperServiceName);
+                ctrl.Status.ToString();
             }
             catch (Exception e)
             {
@@ -724,13 +735,19 @@ namespace IxmeZo.Utility.SANConfig.iScsiClientInterface
                 return false;
             }
 
-            // wait until the service is actually started
+            // wait until the service has started, or has failed and gone back to Stopped
             do
             {
                 System.Threading.Thread.Sleep(1000);
                 ctrl.Refresh();
             }
-            while (ServiceControllerStatus.Running != ctrl.Status);
+            while (ServiceControllerStatus.StartPending == ctrl.Status);
+
+            if (ServiceControllerStatus.Running != ctrl.Status)
+            {
+                m_log.Write(FssPortmapperServiceName + " failed to start, status is " + ctrl.Status.ToString());
+                return false;
+            }
 
             return true;
         }

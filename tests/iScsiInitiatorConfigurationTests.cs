@@ -115,10 +115,21 @@ public class iScsiInitiatorConfigurationTests
     }
 
     [Fact]
-    public void PurgeFailsWithoutThePortMapper()
+    public void PurgeFailsWithoutThePortMapperOrWhenAServiceFailsToStart()
     {
         Install("MSiSCSI", "Running");
-
         Assert.False(initiator.PurgeInitiatorConfiguration());
+
+        Install("CvfsPM", "Running");
+        Install("CvfsPM.fails", "");
+        Assert.False(initiator.PurgeInitiatorConfiguration());
+        Assert.Equal("Stopped", Status("CvfsPM"));
+
+        File.Delete(Path.Combine(services, "CvfsPM.fails"));
+        Install("MSiSCSI.fails", "");
+        Registry.LocalMachine.CreateSubKey(PortalKey).SetValue("PrimaryDesignatedPortal", "127.0.0.1");
+        Assert.False(initiator.PurgeInitiatorConfiguration());
+        Assert.Equal("Stopped", Status("MSiSCSI"));
+        Assert.NotNull(Registry.LocalMachine.OpenSubKey(PortalKey));
     }
 }
