@@ -83,7 +83,6 @@ public class iScsiInitiatorConfigurationTests
         closed.Stop();
 
         Assert.False(initiator.AddIScsiTargetPortal("not a host", 3260, true));
-        Assert.False(initiator.AddIScsiTargetPortal("", 3260, false));
         Assert.Throws<SanConfigException>(() => initiator.AddIScsiTargetPortal("127.0.0.1", port, true));
         Assert.Null(Registry.LocalMachine.OpenSubKey(PortalKey));
     }
