@@ -232,7 +232,7 @@ namespace IxmeZo.Utility.SANConfig.iScsiClientInterface
                 return false;
             }
 
-            String output = Convert.ToString(response.ReadToEnd());
+            String output = response.ReadToEnd();
             // Drops the tool's final CR LF. Output of one character or less is left as is.
             if (1 < output.Length)
             {
@@ -304,7 +304,7 @@ namespace IxmeZo.Utility.SANConfig.iScsiClientInterface
                 return false;
             }
 
-            String output = Convert.ToString(response.ReadToEnd());
+            String output = response.ReadToEnd();
             // Output the tool does not recognise falls through to success, as in the other add and
             // login steps. Only the explicit "Connection Failed" text is treated as an error.
             if (1 < output.Length)
@@ -360,7 +360,7 @@ namespace IxmeZo.Utility.SANConfig.iScsiClientInterface
                 return false;
             }
 
-            String output = Convert.ToString(response.ReadToEnd());
+            String output = response.ReadToEnd();
             if (1 < output.Length)
             {
 
@@ -411,7 +411,7 @@ namespace IxmeZo.Utility.SANConfig.iScsiClientInterface
                 return false;
             }
 
-            String output = Convert.ToString(response.ReadToEnd());
+            String output = response.ReadToEnd();
             if (1 < output.Length)
             {
 
@@ -467,7 +467,7 @@ namespace IxmeZo.Utility.SANConfig.iScsiClientInterface
                 return false;
             }
 
-            String output = Convert.ToString(response.ReadToEnd());
+            String output = response.ReadToEnd();
             if (1 < output.Length)
             {
 
@@ -498,7 +498,7 @@ namespace IxmeZo.Utility.SANConfig.iScsiClientInterface
         bool BindPersistentDevices()
         {
             StreamReader response = null;
-            string args = String.Format("BindPersistentDevices");
+            string args = "BindPersistentDevices";
 
             try
             {
@@ -510,7 +510,7 @@ namespace IxmeZo.Utility.SANConfig.iScsiClientInterface
                 return false;
             }
 
-            String output = Convert.ToString(response.ReadToEnd());
+            String output = response.ReadToEnd();
             if (1 < output.Length)
             {
 
@@ -611,7 +611,7 @@ namespace IxmeZo.Utility.SANConfig.iScsiClientInterface
         bool InvokePurge()
         {
             StreamReader response = null;
-            string args = String.Format("PurgeConfiguration");
+            string args = "PurgeConfiguration";
 
             try
             {
@@ -625,7 +625,7 @@ namespace IxmeZo.Utility.SANConfig.iScsiClientInterface
                 return false;
             }
 
-            String output = Convert.ToString(response.ReadToEnd());
+            String output = response.ReadToEnd();
             if (1 < output.Length)
             {
 
