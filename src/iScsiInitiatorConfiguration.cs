@@ -783,10 +783,10 @@ namespace IxmeZo.Utility.SANConfig.iScsiClientInterface
                 }
                 else
                 {
-                    List<string> llTargets = new List<string>();
-                    llTargets.AddRange(current_deps);
-                    llTargets.AddRange(new_deps);
-                    current_deps = llTargets.ToArray();
+                    List<string> deps = new List<string>();
+                    deps.AddRange(current_deps);
+                    deps.AddRange(new_deps);
+                    current_deps = deps.ToArray();
                 }
 
                 // Update the service dependencies for CvfsPM
